@@ -9,8 +9,8 @@ using System.Timers;
 namespace LogoffService
 {
     /// <summary>
-    /// Windows service that writes one record file per start, logon and logoff event, keyed by
-    /// Terminal Services session id.
+    /// Windows service that writes one record line per start, logon and logoff event, keyed by
+    /// Terminal Services session id, into a file per second.
     /// </summary>
     public class LogoffService : ServiceBase
     {
@@ -210,7 +210,7 @@ namespace LogoffService
         }
 
         /// <summary>
-        /// Creates the folder on demand, then writes the single line to a new file.
+        /// Creates the folder on demand, then appends the line to the current second's file.
         /// </summary>
         private void writelog(string line)
         {
@@ -219,11 +219,10 @@ namespace LogoffService
                 System.IO.Directory.CreateDirectory(@"C:\LogoffLog");
             }
 
-            // The file name has one-second resolution and StreamWriter replaces an existing file,
-            // so a later event in the same second overwrites the earlier one.
+            // The file name has one-second resolution, so events in the same second share a file.
             string fileName = DateTime.Now.ToString("yyyyMMddHHmmss") + ".txt";
             string Fullpath = System.IO.Path.Combine(@"C:\LogoffLog", fileName);
-            using (System.IO.StreamWriter sw = new System.IO.StreamWriter(Fullpath))
+            using (System.IO.StreamWriter sw = new System.IO.StreamWriter(Fullpath, true))
             {
                 sw.WriteLine(line);
             }
