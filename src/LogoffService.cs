@@ -253,7 +253,7 @@ namespace LogoffService
             // entry.
             for (int sessionId = 0; sessionId < count; sessionId++)
             {
-                var si = (WTS_SESSION_INFO)Marshal.PtrToStructure((System.IntPtr)currentSession, typeof(WTS_SESSION_INFO));
+                var si = (WTS_SESSION_INFO)Marshal.PtrToStructure(currentSession, typeof(WTS_SESSION_INFO));
                 // The pointer is advanced before any early return or skip, so every entry is read
                 // at its own offset.
                 currentSession += dataSize;
@@ -313,7 +313,7 @@ namespace LogoffService
 
             for (int sessionId = 0; sessionId < count; sessionId++)
             {
-                var si = (WTS_SESSION_INFO)Marshal.PtrToStructure((System.IntPtr)currentSession, typeof(WTS_SESSION_INFO));
+                var si = (WTS_SESSION_INFO)Marshal.PtrToStructure(currentSession, typeof(WTS_SESSION_INFO));
                 currentSession += dataSize;
 
                 uint sessId = si.SessionID;
