@@ -251,7 +251,7 @@ namespace LogoffService
 
             // The loop counter only counts array entries; the real session id comes from each
             // entry.
-            for (int sessionId = 0; sessionId < count; sessionId++)
+            for (int index = 0; index < count; index++)
             {
                 var si = (WTS_SESSION_INFO)Marshal.PtrToStructure(currentSession, typeof(WTS_SESSION_INFO));
                 // The pointer is advanced before any early return or skip, so every entry is read
@@ -311,7 +311,7 @@ namespace LogoffService
 
             IntPtr currentSession = ppSessionInfo;
 
-            for (int sessionId = 0; sessionId < count; sessionId++)
+            for (int index = 0; index < count; index++)
             {
                 var si = (WTS_SESSION_INFO)Marshal.PtrToStructure(currentSession, typeof(WTS_SESSION_INFO));
                 currentSession += dataSize;
